@@ -42,9 +42,9 @@ public class LauncherTests : IDisposable
         }
     }
 
-    private static int Run(string exe, params string[] args)
+    private static int Run(string exe, string arguments)
     {
-        var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args)) { UseShellExecute = false };
+        var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false };
         using (var process = Process.Start(info))
         {
             Assert.True(process.WaitForExit(60000));
@@ -82,13 +82,14 @@ public class LauncherTests : IDisposable
         var app = Path.Combine(root, "app");
         var log = Path.Combine(app, "logs", "launcher-startup.log");
         Directory.CreateDirectory(Path.GetDirectoryName(log));
-        File.WriteAllText(log, new string('x', size - 1) + "\n");
+        var old = new string('x', size - 1) + "\n";
+        File.WriteAllText(log, old);
         File.WriteAllText(log + ".1", "older backup");
         Call(Launcher, "StartupMark", app, "icon-ready");
-        var last = File.ReadAllLines(log).Last();
-        Assert.Contains(" stage=icon-ready elapsed_ms=", last);
-        Assert.Equal(rotated ? 1 : 2, File.ReadAllLines(log).Length);
-        Assert.Equal(rotated ? new string('x', size - 1) + "\n" : "older backup", File.ReadAllText(log + ".1"));
+        var lines = File.ReadAllLines(log);
+        Assert.Contains(" stage=icon-ready elapsed_ms=", lines.Last());
+        Assert.Equal(rotated ? 1 : 2, lines.Length);
+        Assert.Equal(rotated ? old : "older backup", File.ReadAllText(log + ".1"));
     }
 
     // Jobs 1 and 3: the entry copy is published and an older copy of the product replaced, but a
