@@ -332,7 +332,11 @@ internal static class AudioAgentLauncher
                 if (!checkOnly) MessageBox.Show("程序文件缺失或已被修改，请重新解压官方用户包。您的素材和工程不会被删除。", "AudioArk 2.0.9"); return 6;
             }
         }
-        catch { return 6; }
+        catch (Exception ex)
+        {
+            if (!checkOnly && !prepareUpgrade) MessageBox.Show("程序文件无法读取，请稍后重新打开：\n" + ex.Message, "AudioArk 2.0.9");
+            return 6;
+        }
         if (checkOnly) return 0;
 
         StartupMark(app, "integrity-verified");

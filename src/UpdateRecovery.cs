@@ -180,6 +180,10 @@ internal static class UpdateRecovery {
                         Math.Abs(startTime - Convert.ToDouble(record["started"])) < 10;
                 }
             } catch (ArgumentException) { return false; }
+            // A pid that now belongs to a process whose start time cannot be read, or that exited
+            // after the lookup, is not the updater either.
+            catch (System.ComponentModel.Win32Exception) { return false; }
+            catch (InvalidOperationException) { return false; }
         }
         // Without a pid, a marker written in the last 30 s counts as a live updater.
         return (DateTime.UtcNow - File.GetLastWriteTimeUtc(marker)).TotalSeconds < 30;
