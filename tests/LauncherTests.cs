@@ -52,9 +52,9 @@ public class LauncherTests : IDisposable
         }
     }
 
-    // Jobs 2, 3 and 5: the early exits of the modes under Mono. --check-layout stops without
-    // pythonw.exe and writes no log; --prepare-upgrade logs its start and stops at Integrity's path
-    // check; --repair-update stops at BeforeLaunch.
+    // The early exits of the modes under Mono. --check-layout stops without pythonw.exe and writes
+    // no log; --prepare-upgrade logs its start and stops at Integrity's path check; --repair-update
+    // stops at BeforeLaunch.
     [Theory]
     [InlineData("--check-layout", false, 3, false)]
     [InlineData("--prepare-upgrade", true, 6, true)]
@@ -73,7 +73,7 @@ public class LauncherTests : IDisposable
         Assert.Equal(logged, File.Exists(Path.Combine(root, "app", "logs", "launcher-startup.log")));
     }
 
-    // Job 1: the startup log gets a stage line, and a log over 128 KiB replaces the older backup.
+    // The startup log gets a stage line, and a log over 128 KiB replaces the older backup.
     [Theory]
     [InlineData(128 * 1024, false)]
     [InlineData(128 * 1024 + 1, true)]
@@ -92,8 +92,8 @@ public class LauncherTests : IDisposable
         Assert.Equal(rotated ? old : "older backup", File.ReadAllText(log + ".1"));
     }
 
-    // Jobs 1 and 3: the entry copy is published and an older copy of the product replaced, but a
-    // file of another product at that name is refused and left as it is.
+    // The entry copy is published and an older copy of the product replaced, but a file of another
+    // product at that name is refused and left as it is.
     [Fact]
     public void PublishEntryCopiesAndReplacesOnlyTheProductsOwnEntry()
     {
@@ -112,7 +112,7 @@ public class LauncherTests : IDisposable
         Assert.False(File.Exists(entry + ".entry-part"));
     }
 
-    // Jobs 5 and 6: the repair kit's four modules must match the manifest, and none may be missing.
+    // The repair kit's four modules must match the manifest, and none may be missing.
     [Theory]
     [InlineData(null, true)]
     [InlineData("update_process", true)]
@@ -132,7 +132,7 @@ public class LauncherTests : IDisposable
         else Assert.ThrowsAny<IOException>(() => Call(Launcher, "RepairKitIntegrity", kit));
     }
 
-    // Jobs 5 and 6: no repair while a process runs from app/.
+    // No repair while a process runs from app/.
     [Fact]
     public void RequireClosedRefusesWhileAProcessRunsFromApp()
     {
@@ -155,8 +155,8 @@ public class LauncherTests : IDisposable
         Call(Launcher, "RequireClosed", root);
     }
 
-    // Job 4: the journal's names pass Target's rules only for the files an update may restore. A
-    // name that passes them stops under Mono at Canonical's refusal of the non-Windows root.
+    // The journal's names pass Target's rules only for the files an update may restore. A name
+    // that passes them stops under Mono at Canonical's refusal of the non-Windows root.
     [Theory]
     [InlineData("app/../AudioAgent.exe", "更新文件名无效")]
     [InlineData(@"app\main.py", "更新文件名无效")]
@@ -182,7 +182,7 @@ public class LauncherTests : IDisposable
         Assert.Equal(message, Assert.Throws<IOException>(() => Call(Recovery, "Target", root, name)).Message);
     }
 
-    // Job 4: only drive-absolute or UNC paths without device prefixes or invalid characters pass.
+    // Only drive-absolute or UNC paths without device prefixes or invalid characters pass.
     [Theory]
     [InlineData(" ", "更新记录中的路径为空")]
     [InlineData(@"\\.\C:\AudioArk", "更新记录包含无效路径字符")]
@@ -194,7 +194,7 @@ public class LauncherTests : IDisposable
         Assert.Equal(message, Assert.Throws<IOException>(() => Call(Recovery, "Canonical", path)).Message);
     }
 
-    // Job 4: a live updater is its pid with its own start time, or, without a pid, a fresh marker.
+    // A live updater is its pid with its own start time, or, without a pid, a fresh marker.
     [Fact]
     public void UpdaterAliveCountsOnlyTheUpdatersOwnProcessOrAFreshMarker()
     {
@@ -216,7 +216,7 @@ public class LauncherTests : IDisposable
         Assert.False(alive(new Dictionary<string, object> { { "pid", 0 } }));
     }
 
-    // Job 1: the detached recovery gets the root quoted so that a trailing backslash stays its own.
+    // The detached recovery gets the root quoted so that a trailing backslash stays its own.
     [Theory]
     [InlineData(@"\\?\C:\", @"""\\?\C:\\""")]
     [InlineData(@"\\?\UNC\srv\share", @"""\\?\UNC\srv\share""")]
@@ -225,7 +225,7 @@ public class LauncherTests : IDisposable
         Assert.Equal(quoted, Call(Recovery, "Quote", value));
     }
 
-    // Job 4: the journal is written whole, over an old one or as a new file, with no part left.
+    // The journal is written whole, over an old one or as a new file, with no part left.
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
