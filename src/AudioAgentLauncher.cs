@@ -49,24 +49,24 @@ internal static class AudioAgentLauncher
             {
                 string line;
                 while ((line = reader.ReadLine()) != null)
-            {
-                var parts = line.Split('|');
-                // Any malformed line, including a blank one, fails the whole check instead of
-                // being skipped.
-                if (parts.Length != 2) return false;
-                var relative = parts[0].Replace('/', Path.DirectorySeparatorChar);
-                var path = Path.GetFullPath(Path.Combine(app, relative));
-                // Entries with ".." or absolute paths resolve outside app and fail here. The added
-                // separator stops a sibling folder such as "app2" from passing the prefix test.
-                if (!path.StartsWith(Path.GetFullPath(app) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(path)) return false;
-                using (var sha = SHA256.Create()) using (var file = File.OpenRead(path))
                 {
-                    // The manifest must store lowercase hex with no dashes, or every comparison
-                    // fails.
-                    var actual = BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "").ToLowerInvariant();
-                    if (actual != parts[1]) return false;
+                    var parts = line.Split('|');
+                    // Any malformed line, including a blank one, fails the whole check instead of
+                    // being skipped.
+                    if (parts.Length != 2) return false;
+                    var relative = parts[0].Replace('/', Path.DirectorySeparatorChar);
+                    var path = Path.GetFullPath(Path.Combine(app, relative));
+                    // Entries with ".." or absolute paths resolve outside app and fail here. The added
+                    // separator stops a sibling folder such as "app2" from passing the prefix test.
+                    if (!path.StartsWith(Path.GetFullPath(app) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(path)) return false;
+                    using (var sha = SHA256.Create()) using (var file = File.OpenRead(path))
+                    {
+                        // The manifest must store lowercase hex with no dashes, or every comparison
+                        // fails.
+                        var actual = BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "").ToLowerInvariant();
+                        if (actual != parts[1]) return false;
+                    }
                 }
-            }
             }
         }
         return true;
@@ -302,24 +302,24 @@ internal static class AudioAgentLauncher
         if (!checkOnly) StartupMark(app, "launcher-entry");
         if (!checkOnly && !prepareUpgrade)
         {
-        try
-        {
-            if (UpdateRecovery.StartDetached(root)) return 0;
-            if (!UpdateRecovery.BeforeLaunch(root))
+            try
             {
-                MessageBox.Show("更新正在进行，请稍后重新打开。安装完成后会自动启动 AudioArk。", "AudioArk 更新");
-                return 7;
+                if (UpdateRecovery.StartDetached(root)) return 0;
+                if (!UpdateRecovery.BeforeLaunch(root))
+                {
+                    MessageBox.Show("更新正在进行，请稍后重新打开。安装完成后会自动启动 AudioArk。", "AudioArk 更新");
+                    return 7;
+                }
+                StartupMark(app, "update-recovery");
+                RefreshIcon(root, app);
+                StartupMark(app, "icon-ready");
             }
-            StartupMark(app, "update-recovery");
-            RefreshIcon(root, app);
-            StartupMark(app, "icon-ready");
-        }
-        catch (Exception setupFailure)
-        {
-            UpdateRecovery.LogFailure(root, setupFailure);
-            MessageBox.Show("上次更新未完成，恢复暂时失败：\n" + setupFailure.Message + "\n请保留当前文件夹及更新缓存后重试。\n具体原因已记录到 app\\logs\\update-recovery.log。", "AudioArk 更新恢复");
-            return 8;
-        }
+            catch (Exception setupFailure)
+            {
+                UpdateRecovery.LogFailure(root, setupFailure);
+                MessageBox.Show("上次更新未完成，恢复暂时失败：\n" + setupFailure.Message + "\n请保留当前文件夹及更新缓存后重试。\n具体原因已记录到 app\\logs\\update-recovery.log。", "AudioArk 更新恢复");
+                return 8;
+            }
         }
         if (!File.Exists(python) || !File.Exists(script))
         {
