@@ -249,18 +249,18 @@ internal static class UpdateRecovery {
             string rootUpdates = Canonical(Path.Combine(root, "Updates")) + Path.DirectorySeparatorChar;
             string hiddenUpdates = Canonical(Path.Combine(root, ".audioagent-updates")) +
                 Path.DirectorySeparatorChar;
-            string expectedRoot = plan.StartsWith(rootUpdates, StringComparison.OrdinalIgnoreCase)
+            string planFile = plan.StartsWith(rootUpdates, StringComparison.OrdinalIgnoreCase)
                 ? Inside(Path.Combine(root, "Updates"), plan)
                 : plan.StartsWith(hiddenUpdates, StringComparison.OrdinalIgnoreCase)
                     ? Inside(Path.Combine(root, ".audioagent-updates"), plan)
                     : Inside(legacy, plan);
-            Dictionary<string, object> record = Read(expectedRoot);
+            Dictionary<string, object> record = Read(planFile);
             if (!string.Equals(
                 Canonical(Convert.ToString(record["root"])), root, StringComparison.OrdinalIgnoreCase
             )) {
                 throw new IOException("更新记录属于其他安装目录");
             }
-            string session = Path.GetDirectoryName(expectedRoot);
+            string session = Path.GetDirectoryName(planFile);
             string workspace = Path.Combine(session, "transaction");
             string journal = Path.Combine(workspace, "journal.json");
             string result = Path.Combine(session, "result.json");
