@@ -226,7 +226,7 @@ internal static class UpdateRecovery {
         ProcessStartInfo info = new ProcessStartInfo(fileName,
             "--recover-update " + Quote(root) + " --wait-restart " + Process.GetCurrentProcess().Id) {
             UseShellExecute = false, CreateNoWindow = true,
-            WorkingDirectory = Path.GetDirectoryName(ProcessPath(candidate))
+            WorkingDirectory = Path.GetDirectoryName(fileName)
         };
         Process.Start(info);
         return true;
